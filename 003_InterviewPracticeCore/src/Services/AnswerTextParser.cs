@@ -1,0 +1,35 @@
+namespace InterviewPractice.Core.Services;
+
+public enum AnswerBlockKind
+{
+    Prose,
+    Code
+}
+
+/// <summary>
+/// Important spans mark emphasised text within prose.
+/// </summary>
+public enum AnswerSpanKind
+{
+    Text,
+    Important,
+    Code
+}
+
+public enum SnapAnchor
+{
+    TopLeft,
+    TopCenter,
+    TopRight,
+    BottomLeft,
+    BottomCenter,
+    BottomRight
+}
+
+public enum SnapDirection
+{
+    Left,
+    Right,
+    Up,
+    Down
+}
