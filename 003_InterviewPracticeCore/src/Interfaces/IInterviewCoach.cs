@@ -10,5 +10,5 @@ public interface IInterviewCoach
     /// </summary>
     Task<GeneratedQuestion> CreateQuestionAsync(CoachRequest request, CancellationToken cancellationToken);
     Task<AnswerFeedback> EvaluateAsync(CoachRequest request, string question, string answer, CancellationToken cancellationToken);
-    Task<PracticeAnswer> StudyAnswerAsync(CoachRequest request, string question, CancellationToken cancellationToken);
+    Task<PracticeAnswer> StudyAnswerAsync(CoachRequest request, string question, CancellationToken cancellationToken = default);
 }

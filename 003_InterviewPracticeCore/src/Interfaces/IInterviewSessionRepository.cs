@@ -7,7 +7,7 @@ namespace InterviewPractice.Core.Interfaces;
 /// </summary>
 public interface IInterviewSessionRepository
 {
-    Task<IReadOnlyList<InterviewSession>> ListAsync(SessionQuery query, CancellationToken cancellationToken);
+    Task<IReadOnlyList<InterviewSession>> ListAsync(SessionQuery query, CancellationToken cancellationToken = default);
     Task<InterviewSession?> GetAsync(Guid sessionId, CancellationToken cancellationToken);
     /// <summary>
     /// Saves the session in its draft form; status changes go through UpdateStatusAsync.

@@ -8,11 +8,11 @@ namespace InterviewPractice.Core.Interfaces;
 /// </summary>
 public interface ILocalResourceRepository
 {
-    Task<IReadOnlyList<StoredResource>> ListResumesAsync(string ownerUserId, CancellationToken cancellationToken);
-    Task<StoredResource> AddResumeAsync(string ownerUserId, string fileName, string text, CancellationToken cancellationToken);
+    Task<IReadOnlyList<StoredResource>> ListResumesAsync(string ownerUserId, CancellationToken cancellationToken = default);
+    Task<StoredResource> AddResumeAsync(string ownerUserId, string fileName, string text, CancellationToken cancellationToken = default);
     Task<StoredResource?> GetResumeAsync(Guid resumeId, CancellationToken cancellationToken);
-    Task<IReadOnlyList<StoredResource>> ListDocumentsAsync(string ownerUserId, CancellationToken cancellationToken);
-    Task<StoredResource> AddDocumentAsync(string ownerUserId, string fileName, string text, CancellationToken cancellationToken);
+    Task<IReadOnlyList<StoredResource>> ListDocumentsAsync(string ownerUserId, CancellationToken cancellationToken = default);
+    Task<StoredResource> AddDocumentAsync(string ownerUserId, string fileName, string text, CancellationToken cancellationToken = default);
     /// <summary>
     /// Takes a list of ids so several documents can be fetched in one call; the result may be
     /// shorter if ids are unknown.

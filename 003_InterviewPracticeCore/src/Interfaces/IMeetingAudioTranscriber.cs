@@ -11,6 +11,6 @@ public interface IMeetingAudioTranscriber : IDisposable
     event EventHandler<string>? PartialTextRecognized;
     event EventHandler<bool>? SpeechDetected;
     event EventHandler<string>? ListeningStopped;
-    Task StartAsync(IProgress<string> progress, CancellationToken cancellationToken);
+    Task StartAsync(IProgress<string> progress, CancellationToken cancellationToken = default);
     void Stop();
 }

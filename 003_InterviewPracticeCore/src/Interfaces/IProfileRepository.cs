@@ -8,7 +8,7 @@ namespace InterviewPractice.Core.Interfaces;
 public interface IProfileRepository
 {
     Task SaveResumeAsync(ResumeProfile resume, CancellationToken cancellationToken);
-    Task<ResumeProfile?> GetResumeAsync(CancellationToken cancellationToken);
+    Task<ResumeProfile?> GetResumeAsync(CancellationToken cancellationToken = default);
     Task SavePromptAsync(PromptSettings prompt, CancellationToken cancellationToken);
-    Task<PromptSettings?> GetPromptAsync(CancellationToken cancellationToken);
+    Task<PromptSettings?> GetPromptAsync(CancellationToken cancellationToken = default);
 }

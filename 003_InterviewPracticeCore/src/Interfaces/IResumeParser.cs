@@ -7,5 +7,5 @@ public interface IResumeParser
     /// <summary>
     /// Reads the file at filePath and builds a profile from it.
     /// </summary>
-    Task<ResumeProfile> ParseAsync(string filePath, CancellationToken cancellationToken);
+    Task<ResumeProfile> ParseAsync(string filePath, CancellationToken cancellationToken = default);
 }

@@ -30,7 +30,7 @@ public sealed record AiModelEndpoint(
     string BaseUrl,
     string ModelId,
     AiProvider Provider,
-    bool Anthropic);
+    bool UsesPromptCaching);
 
 /// <summary>
 /// Selected is a separate reference and is not checked to be one of Options.

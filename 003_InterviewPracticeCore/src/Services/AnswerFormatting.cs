@@ -2,6 +2,8 @@ namespace InterviewPractice.Core.Services;
 
 public sealed record AnswerSpan(string Text, AnswerSpanKind Kind);
 
+public sealed record AnswerBlock(AnswerBlockKind Kind, string Text, string? Language);
+
 /// <summary>
 /// Splits model answer text into prose and fenced code blocks, and splits prose into plain, bold
 /// and inline code spans.

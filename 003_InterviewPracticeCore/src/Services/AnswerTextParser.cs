@@ -15,21 +15,3 @@ public enum AnswerSpanKind
     Important,
     Code
 }
-
-public enum SnapAnchor
-{
-    TopLeft,
-    TopCenter,
-    TopRight,
-    BottomLeft,
-    BottomCenter,
-    BottomRight
-}
-
-public enum SnapDirection
-{
-    Left,
-    Right,
-    Up,
-    Down
-}
