@@ -69,12 +69,12 @@ public sealed class ApiAuthenticationService(MelneNixApiClient api, IUiPreferenc
     };
 
     /// <summary>
-    /// Any role other than "Google" (case-insensitive), including empty, maps to Email.
+    /// Any role other than "Google" (case-insensitive), including empty, maps to Account.
     /// </summary>
     private static AuthenticationKind ParseKind(string role)
         => string.Equals(role, "Google", StringComparison.OrdinalIgnoreCase)
             ? AuthenticationKind.Google
-            : AuthenticationKind.Email;
+            : AuthenticationKind.Account;
 
     private static string EmailDomain(string? email)
     {

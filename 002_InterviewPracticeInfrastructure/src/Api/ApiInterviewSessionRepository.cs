@@ -145,8 +145,8 @@ public sealed class ApiInterviewSessionRepository(MelneNixApiClient api,
     /// </summary>
     private static InterviewSessionStatus ParseStatus(string? value) => value?.Trim().ToLowerInvariant() switch
     {
-        "completed" or "ended" => InterviewSessionStatus.Completed,
-        "inprogress" or "ongoing" => InterviewSessionStatus.InProgress,
+        "completed" or "ended" => InterviewSessionStatus.Ended,
+        "inprogress" or "ongoing" => InterviewSessionStatus.Ongoing,
         "connecting" => InterviewSessionStatus.Connecting,
         "paused" => InterviewSessionStatus.Paused,
         "failed" => InterviewSessionStatus.Failed,
@@ -155,10 +155,10 @@ public sealed class ApiInterviewSessionRepository(MelneNixApiClient api,
     };
 
     /// <summary>
-    /// Completed is spelled out explicitly; every other status is sent by its enum name.
+    /// Ended is sent as "Completed"; every other status is sent by its enum name.
     /// </summary>
     private static string ToApiStatus(InterviewSessionStatus status)
-        => status == InterviewSessionStatus.Completed ? "Completed" : status.ToString();
+        => status == InterviewSessionStatus.Ended ? "Completed" : status.ToString();
 
     /// <summary>
     /// Parsing ignores case; null or unrecognised text yields the fallback rather than throwing.

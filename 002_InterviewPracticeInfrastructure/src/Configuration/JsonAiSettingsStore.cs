@@ -33,7 +33,7 @@ public sealed class JsonAiSettingsStore : IAiSettingsStore
             // Model is filled before BaseUrl because the base URL is looked up from the model;
             // swapping these lines would describe an empty model.
             if (string.IsNullOrWhiteSpace(settings.Model)) settings.Model = AiModelCatalog.Default.ModelId;
-            if (string.IsNullOrWhiteSpace(settings.BaseUrl)) settings.BaseUrl = AiModelCatalog.Create().Describe(settings.Model).BaseUrl;
+            if (string.IsNullOrWhiteSpace(settings.BaseUrl)) settings.BaseUrl = AiModelCatalog.Create().Describe(settings.Model, null).BaseUrl;
             // A stored timeout of 5 loads as 10 and 600 loads as 180, whatever the file says.
             settings.TimeoutSeconds = Math.Clamp(settings.TimeoutSeconds, 10, 180);
             return settings;

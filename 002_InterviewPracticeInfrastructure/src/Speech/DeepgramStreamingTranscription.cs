@@ -24,6 +24,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
     ];
 
     private readonly IProviderCredentialSource _secrets;
+    private readonly string _listenUrl;
     private readonly object _audioGate = new();
     private readonly object _stateGate = new();
     private IWaveCapture? _capture;
@@ -37,9 +38,10 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
     private bool _recycleConnection;
     private int _failed;
 
-    protected DeepgramCaptureTranscriber(IProviderCredentialSource secrets, ILogger logger)
+    protected DeepgramCaptureTranscriber(IProviderCredentialSource secrets, DeepgramOptions options, ILogger logger)
     {
         _secrets = secrets;
+        _listenUrl = options.ListenUrl;
         Logger = logger;
     }
 
@@ -149,7 +151,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
     {
         using var scope = Logger.BeginScope(new Dictionary<string, object?>
         {
-            ["http.endpoint"] = "wss://api.deepgram.com/v1/listen", ["feature"] = "Speech", ["operation"] = "Connect"
+            ["http.endpoint"] = _listenUrl, ["feature"] = "Speech", ["operation"] = "Connect"
         });
         Exception? last = null;
         // Tries nova-3 first and falls back to nova-2. Cancellation is not caught, so it stops the
@@ -177,7 +179,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
         throw MapConnectionFailure(last);
     }
 
-    private static Uri ListenUri(string model)
+    private Uri ListenUri(string model)
     {
         var options = new List<string>
         {
@@ -201,7 +203,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
             foreach (var term in Keyterms)
                 options.Add("keyterm=" + Uri.EscapeDataString(term));
 
-        return new Uri("wss://api.deepgram.com/v1/listen?" + string.Join('&', options));
+        return new Uri(_listenUrl + "?" + string.Join('&', options));
     }
 
     private static InterviewPracticeException MapConnectionFailure(Exception? exception)
@@ -220,7 +222,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
     {
         using var scope = Logger.BeginScope(new Dictionary<string, object?>
         {
-            ["http.endpoint"] = "wss://api.deepgram.com/v1/listen", ["feature"] = "Speech", ["operation"] = "Stream"
+            ["http.endpoint"] = _listenUrl, ["feature"] = "Speech", ["operation"] = "Stream"
         });
         var reconnects = 0;
         // Each pass runs one connection. Whichever of send or receive finishes first cancels the
@@ -492,7 +494,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
 public sealed class DeepgramMicrophoneTranscriber : DeepgramCaptureTranscriber
 {
     private string? _deviceId;
-    public DeepgramMicrophoneTranscriber(IProviderCredentialSource secrets, ILogger<DeepgramMicrophoneTranscriber> logger) : base(secrets, logger) { }
+    public DeepgramMicrophoneTranscriber(IProviderCredentialSource secrets, DeepgramOptions options, ILogger<DeepgramMicrophoneTranscriber> logger) : base(secrets, options, logger) { }
     protected override string SourceName => "Microphone";
     protected override string StartFailureMessage => "The microphone could not be started. Check that a microphone is connected and set as the Windows default input.";
     protected override string StoppedMessage => "The microphone stopped. Check the default input device.";
@@ -535,9 +537,9 @@ public class DeepgramLoopbackTranscriber : DeepgramCaptureTranscriber, IMeetingA
 {
     private IProgress<string>? _progress;
 
-    public DeepgramLoopbackTranscriber(IProviderCredentialSource secrets, ILogger<DeepgramLoopbackTranscriber> logger) : base(secrets, logger) { }
+    public DeepgramLoopbackTranscriber(IProviderCredentialSource secrets, DeepgramOptions options, ILogger<DeepgramLoopbackTranscriber> logger) : base(secrets, options, logger) { }
 
-    protected DeepgramLoopbackTranscriber(IProviderCredentialSource secrets, ILogger logger) : base(secrets, logger) { }
+    protected DeepgramLoopbackTranscriber(IProviderCredentialSource secrets, DeepgramOptions options, ILogger logger) : base(secrets, options, logger) { }
     protected override string SourceName => "Meeting audio";
     protected override string StartFailureMessage => "No playback device was found. Connect speakers or a headset and set the meeting audio to the Windows default output.";
     protected override string StoppedMessage => "Meeting audio capture stopped. Check that the meeting is still playing through Windows.";
@@ -557,5 +559,5 @@ public class DeepgramLoopbackTranscriber : DeepgramCaptureTranscriber, IMeetingA
     }
 }
 
-public sealed class InterviewMeetingAudio(IProviderCredentialSource secrets, ILogger<InterviewMeetingAudio> logger)
-    : DeepgramLoopbackTranscriber(secrets, (ILogger<DeepgramLoopbackTranscriber>)logger);
+public sealed class InterviewMeetingAudio(IProviderCredentialSource secrets, DeepgramOptions options, ILogger<InterviewMeetingAudio> logger)
+    : DeepgramLoopbackTranscriber(secrets, options, logger);

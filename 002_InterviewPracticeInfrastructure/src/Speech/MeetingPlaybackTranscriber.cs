@@ -318,7 +318,7 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
                     continue;
                 }
 
-                var text = await WhisperModelHost.TranscribeAsync(audio, cancellationToken).ConfigureAwait(false);
+                var text = CleanTranscript(await WhisperModelHost.TranscribeAsync(audio, cancellationToken).ConfigureAwait(false));
                 if (!string.IsNullOrWhiteSpace(text))
                 {
                     if (final)
