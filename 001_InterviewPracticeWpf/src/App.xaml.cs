@@ -8,6 +8,7 @@ using InterviewPractice.Core.Telemetry;
 using InterviewPractice.Infrastructure;
 using InterviewPractice.Infrastructure.Api;
 using InterviewPractice.Infrastructure.Configuration;
+using InterviewPractice.Infrastructure.Speech;
 using InterviewPractice.Infrastructure.Telemetry;
 using InterviewPractice.Wpf.Services;
 using InterviewPractice.Wpf.ViewModels;
@@ -71,6 +72,12 @@ public partial class App : Application
                     ProductKey = string.IsNullOrWhiteSpace(context.Configuration["Updates:ProductKey"]) ? "wpf" : context.Configuration["Updates:ProductKey"]!.Trim()
                 };
                 services.AddSingleton(updateOptions);
+                services.AddSingleton(new DeepgramOptions
+                {
+                    ListenUrl = string.IsNullOrWhiteSpace(context.Configuration["Deepgram:ListenUrl"])
+                        ? DeepgramOptions.DefaultListenUrl
+                        : context.Configuration["Deepgram:ListenUrl"]!.Trim()
+                });
                 var newRelicSection = context.Configuration.GetSection("NewRelic");
                 services.AddSingleton(new NewRelicOptions
                 {
@@ -108,6 +115,7 @@ public partial class App : Application
                 services.AddSingleton<PracticeViewModel>();
                 services.AddSingleton<DiscussionViewModel>();
                 services.AddSingleton<SettingsViewModel>();
+                services.AddSingleton<MainViewModel>();
             })
             .Build();
     }

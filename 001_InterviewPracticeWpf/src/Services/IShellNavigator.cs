@@ -15,7 +15,7 @@ public interface IShellNavigator
     void ShowHistory();
 
     /// <summary>Opens the setup screen for a session.</summary>
-    void ShowSetup(InterviewSession session);
+    void ShowSetup(InterviewSession? session = null);
 
     /// <summary>Opens the active screen for a session.</summary>
     void ShowActive(InterviewSession session);

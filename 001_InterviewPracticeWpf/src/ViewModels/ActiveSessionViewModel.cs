@@ -113,7 +113,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
     private bool _usageNotRequired;
 
     /// <summary>True while the session is active, listening or paused.</summary>
-    public bool BlocksClose => Session.Status is InterviewSessionStatus.Active or InterviewSessionStatus.Paused or InterviewSessionStatus.Listening;
+    public bool BlocksClose => Session.Status is InterviewSessionStatus.Connecting or InterviewSessionStatus.Paused or InterviewSessionStatus.Ongoing;
 
     public bool HasAnswer => !string.IsNullOrWhiteSpace(LatestAnswer);
 
@@ -217,7 +217,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
             else if (_audio.IsPaused)
             {
                 await _audio.ResumeAsync(_lifetime.Token);
-                Session.Status = InterviewSessionStatus.Listening;
+                Session.Status = InterviewSessionStatus.Ongoing;
                 await CheckCreditUsageAsync();
             }
             else
@@ -228,7 +228,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
                 // enabled and available. The session fails only when neither exists.
                 var micAvailable = available.Any(source => source.Kind == AudioSourceKind.Microphone && source.IsAvailable);
                 var loopbackAvailable = UseLoopback && available.Any(source =>
-                    source.Kind == AudioSourceKind.SystemAudio && source.IsAvailable);
+                    source.Kind == AudioSourceKind.Loopback && source.IsAvailable);
                 if (!micAvailable && !loopbackAvailable)
                 {
                     throw new InterviewPracticeException(
@@ -240,7 +240,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
                     UseLoopback = loopbackAvailable,
                     MicrophoneId = SelectedMicrophone?.Id ?? preferences.MicrophoneId
                 }, _lifetime.Token);
-                Session.Status = InterviewSessionStatus.Listening;
+                Session.Status = InterviewSessionStatus.Ongoing;
                 await CheckCreditUsageAsync();
             }
             Failure = "";
@@ -293,7 +293,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         // Same admission rule as GenerateCoreAsync: answers only while listening with access
         // confirmed and either credits running or not required.
         if (!_entitlementReady || _ending || _accessEnding
-            || Session.Status != InterviewSessionStatus.Listening
+            || Session.Status != InterviewSessionStatus.Ongoing
             || (!_usageNotRequired && !_creditRunning))
         {
             Failure = "Resume your interview and verify access before generating answers.";
@@ -449,7 +449,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
     {
         // Do not admit a new AI request while access is ending or the session is not listening.
         if (!_entitlementReady || _ending || _accessEnding
-            || Session.Status != InterviewSessionStatus.Listening
+            || Session.Status != InterviewSessionStatus.Ongoing
             || (!_usageNotRequired && !_creditRunning))
         {
             Failure = "Resume your interview and verify access before generating answers.";
@@ -733,7 +733,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
                     }
                     // GenerateCoreAsync still applies the access and single-flight guards, so an
                     // auto-answer is skipped while another answer runs.
-                    _ = GenerateCoreAsync(AnswerSource.FinalTranscript, null);
+                    _ = GenerateCoreAsync(AnswerSource.Automatic, null);
                 });
             }
             catch (OperationCanceledException)
@@ -895,7 +895,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         }
 
         // Credit usage is reported every five seconds while listening.
-        if (_entitlementReady && !_usageChecking && Session.Status == InterviewSessionStatus.Listening
+        if (_entitlementReady && !_usageChecking && Session.Status == InterviewSessionStatus.Ongoing
             && (!_creditRunning || _creditClock.ElapsedMilliseconds - _lastCreditReport >= 5000))
         {
             _ = CheckCreditUsageAsync();
@@ -936,7 +936,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
             }
             _entitlementReady = true;
             await CheckCreditUsageAsync();
-            if (decision.Kind == EntitlementKind.FreeTrial && decision.AllowedUntilUtc is not null)
+            if (decision.Kind == EntitlementKind.Free && decision.AllowedUntilUtc is not null)
             {
                 BannerText = decision.Message;
             }
@@ -958,7 +958,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
 
     private async Task CheckCreditUsageAsync()
     {
-        if (_usageChecking || _usageNotRequired || _ending || Session.Status != InterviewSessionStatus.Listening
+        if (_usageChecking || _usageNotRequired || _ending || Session.Status != InterviewSessionStatus.Ongoing
             || _entitlement is not ICreditUsageService usage)
         {
             return;
@@ -970,7 +970,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         await _usageGate.WaitAsync();
         try
         {
-            if (_ending || Session.Status != InterviewSessionStatus.Listening)
+            if (_ending || Session.Status != InterviewSessionStatus.Ongoing)
             {
                 return;
             }

@@ -33,6 +33,7 @@ public sealed partial class DiscussionViewModel : ViewModelBase, INavigationAwar
     [ObservableProperty] private string _currentAnswer = string.Empty;
     [ObservableProperty] private string _explanation = string.Empty;
     [ObservableProperty] private bool _hasAnswer;
+    [ObservableProperty] private string _discussText = string.Empty;
     public string ListenLabel => IsListening ? "Stop listening" : "Start listening";
 
     partial void OnIsListeningChanged(bool value) => OnPropertyChanged(nameof(ListenLabel));
@@ -153,6 +154,19 @@ public sealed partial class DiscussionViewModel : ViewModelBase, INavigationAwar
         _queuedQuestion = question;
         _ = AnswerQueuedAsync();
     }
+
+    /// <summary>A typed question goes through the same queue as a question heard in the meeting.</summary>
+    [RelayCommand(CanExecute = nameof(CanSubmitDiscuss))]
+    private void SubmitDiscuss()
+    {
+        _queuedQuestion = DiscussText.Trim();
+        DiscussText = string.Empty;
+        _ = AnswerQueuedAsync();
+    }
+
+    private bool CanSubmitDiscuss() => !string.IsNullOrWhiteSpace(DiscussText);
+
+    partial void OnDiscussTextChanged(string value) => SubmitDiscussCommand.NotifyCanExecuteChanged();
 
     public void ApplyTranscriptLimit(int lineCount)
     {

@@ -40,8 +40,8 @@ public sealed partial class HistoryViewModel : ViewModelBase
     public IReadOnlyList<SortChoice> SortChoices { get; } =
     [
         new(SessionSort.Status, "Status"),
-        new(SessionSort.NewestFirst, "Newest first"),
-        new(SessionSort.OldestFirst, "Oldest first"),
+        new(SessionSort.Newest, "Newest first"),
+        new(SessionSort.Oldest, "Oldest first"),
         new(SessionSort.TitleAscending, "Title A–Z"),
         new(SessionSort.TitleDescending, "Title Z–A")
     ];

@@ -28,7 +28,8 @@ public sealed partial class MainViewModel : ObservableObject
         MockInterviewViewModel mockInterview,
         PracticeViewModel practice,
         DiscussionViewModel discussion,
-        HistoryViewModel history)
+        HistoryViewModel history,
+        SettingsViewModel settings)
     {
         _logger = logger;
         NavigationItems =
@@ -39,7 +40,8 @@ public sealed partial class MainViewModel : ObservableObject
             new() { Key = "mock", Title = "Mock interview", Icon = "\uE720", ViewModel = mockInterview },
             new() { Key = "practice", Title = "Study a question", Icon = "\uE8BD", ViewModel = practice },
             new() { Key = "discussion", Title = "Discussion", Icon = "\uE8F2", ViewModel = discussion },
-            new() { Key = "history", Title = "History", Icon = "\uE81C", ViewModel = history }
+            new() { Key = "history", Title = "History", Icon = "\uE81C", ViewModel = history },
+            new() { Key = NavigationKeys.Settings, Title = "Settings", Icon = "\uE713", ViewModel = settings }
         ];
         // Hands the navigator this shell's key-based switch, so other pages can change page
         // through it.

@@ -101,7 +101,7 @@ public sealed partial class MockInterviewViewModel : ViewModelBase, INavigationA
         ClearQuestion();
         SetStatus("Starting a mock interview...");
         var session = await _sessions.CreateAsync(
-            SessionMode.Mock,
+            SessionMode.MockInterview,
             SelectedCategory.Category,
             $"{SelectedCategory.Name} mock · {DateTime.Now:g}",
             cancellationToken);

@@ -89,7 +89,7 @@ public sealed partial class PracticeViewModel : ViewModelBase, INavigationAware
             var title = question.Length <= 80 ? question : question[..80] + "...";
             // The result is shown before saving. If saving fails, the answer stays on screen even
             // though no history entry is completed.
-            var session = await _sessions.CreateAsync(SessionMode.PracticeQuestion, SelectedCategory.Category, title, cancellationToken);
+            var session = await _sessions.CreateAsync(SessionMode.QuestionPractice, SelectedCategory.Category, title, cancellationToken);
             await _sessions.AddTurnAsync(new SessionTurn
             {
                 Id = Guid.NewGuid(),

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using InterviewPractice.Core.Exceptions;
@@ -299,8 +300,8 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
                     ["role"] = Session.TargetRole,
                     ["user.segment"] = decision.Kind switch
                     {
-                        EntitlementKind.PaidActive => "paid",
-                        EntitlementKind.FreeSampleEligible => "free",
+                        EntitlementKind.Paid => "paid",
+                        EntitlementKind.Free => "free",
                         _ => "expired"
                     }
                 }));
@@ -335,9 +336,9 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
             }
             try
             {
-                // ReadyToConnect is written before devices are checked, so any later failure moves
+                // Ready is written before devices are checked, so any later failure moves
                 // it to Failed in the catch block.
-                await _sessions.UpdateStatusAsync(Session.Id, InterviewSessionStatus.ReadyToConnect, cancellationToken);
+                await _sessions.UpdateStatusAsync(Session.Id, InterviewSessionStatus.Ready, cancellationToken);
                 var sources = _audio.ListSources();
                 var preferences = _preferences.Load();
                 var useMicrophone = sources.Any(source => source.Kind == AudioSourceKind.Microphone && source.IsAvailable);
@@ -355,10 +356,10 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
                     UseLoopback = useLoopback,
                     MicrophoneId = preferences.MicrophoneId
                 }, cancellationToken);
-                await _sessions.UpdateStatusAsync(Session.Id, InterviewSessionStatus.Connected, cancellationToken);
+                await _sessions.UpdateStatusAsync(Session.Id, InterviewSessionStatus.Ongoing, cancellationToken);
                 // The local status is set only after the store update succeeds, keeping the two in
                 // step.
-                Session.Status = InterviewSessionStatus.Connected;
+                Session.Status = InterviewSessionStatus.Ongoing;
                 _telemetry.Track(new AppTelemetryEvent(
                     "Session", "InterviewConnect", "success", "Interview connected",
                     userId, user.Email,
@@ -366,11 +367,11 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
                     {
                         ["sessionId"] = Session.Id.ToString("D"),
                         ["sessionType"] = Session.SessionType,
-                        ["user.segment"] = decision.Kind == EntitlementKind.PaidActive ? "paid" : "free",
+                        ["user.segment"] = decision.Kind == EntitlementKind.Paid ? "paid" : "free",
                         ["useMicrophone"] = useMicrophone,
                         ["useLoopback"] = useLoopback
                     }));
-                // Navigation is last, so it only happens once capture has started and Connected is
+                // Navigation is last, so it only happens once capture has started and Ongoing is
                 // saved.
                 _navigator.ShowActive(Session);
             }
@@ -385,7 +386,7 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
                 try
                 {
                     // Uses CancellationToken.None so a cancelled connect still records Failed
-                    // instead of leaving the session stuck at ReadyToConnect.
+                    // instead of leaving the session stuck at Ready.
                     await _sessions.UpdateStatusAsync(Session.Id, InterviewSessionStatus.Failed, CancellationToken.None);
                     Session.Status = InterviewSessionStatus.Failed;
                 }

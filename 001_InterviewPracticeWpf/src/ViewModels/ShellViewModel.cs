@@ -151,7 +151,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
         _ = vm.RefreshCommand.ExecuteAsync(null);
     }
 
-    public void ShowSetup(InterviewSession session)
+    public void ShowSetup(InterviewSession? session = null)
     {
         if (IsApplicationBlocked) return;
         IsMenuOpen = false;
@@ -201,6 +201,24 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
         // When no screen under the overlay was remembered, for example after ShowHistory cleared
         // it, closing falls back to history.
         ShowHistory();
+    }
+
+    /// <summary>The practice pages, opened on Home; they need a signed-in account.</summary>
+    [RelayCommand]
+    private async Task OpenPracticeAsync()
+    {
+        if (IsApplicationBlocked) return;
+        if (_auth.GetCurrentUser() is null)
+        {
+            ShowSignIn();
+            return;
+        }
+
+        IsMenuOpen = false;
+        _overlayReturn = null;
+        var practice = _services.GetRequiredService<MainViewModel>();
+        CurrentViewModel = practice;
+        await practice.InitializeAsync();
     }
 
     [RelayCommand] private void OpenCredits() => ShowCredits();
@@ -448,13 +466,13 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
             var result = await _updates.CheckAsync(CancellationToken.None);
             ApplyUpdateResult(result);
 
-            // Only a successful check unblocks the app. Unavailable or Failed results, a required
+            // Only a successful check unblocks the app. NotConfigured or CheckFailed results, a required
             // update, or an exception all keep or put the app in the blocked state, so an
             // unreachable version service locks the window rather than letting it run.
             switch (result.Status)
             {
-                case UpdateStatus.Unavailable:
-                case UpdateStatus.Failed:
+                case UpdateStatus.NotConfigured:
+                case UpdateStatus.CheckFailed:
                     BlockApplication("We could not verify the supported application version. Check your connection and select Retry. " + result.Message);
                     return;
                 default:
@@ -523,7 +541,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
             && result.Status == UpdateStatus.UpdateAvailable;
         UpdateMessage = IsUpdateAvailable ? result.Message : "";
         // The download link is kept when a check returns a status other than UpdateAvailable or
-        // UpToDate, so Failed or Unavailable results do not erase a link already found.
+        // UpToDate, so CheckFailed or NotConfigured results do not erase a link already found.
         if (result.Status == UpdateStatus.UpdateAvailable)
         {
             UpdateDownloadUrl = result.DownloadUrl;

@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
-using IntervCopilot.ViewModels;
+using InterviewPractice.Wpf.ViewModels;
 
 namespace InterviewPractice.Wpf.Views;
 
@@ -24,7 +24,7 @@ public partial class DiscussionView : UserControl
         }
 
         // When the command cannot run, Enter is left unhandled and behaves as normal text input.
-        if (DataContext is not AppViewModel vm || !vm.SubmitDiscussCommand.CanExecute(null))
+        if (DataContext is not DiscussionViewModel vm || !vm.SubmitDiscussCommand.CanExecute(null))
         {
             return;
         }

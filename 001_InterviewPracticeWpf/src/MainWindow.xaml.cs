@@ -1,0 +1,153 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using InterviewPractice.Core.Interfaces;
+using InterviewPractice.Core.Services;
+using InterviewPractice.Wpf.Services;
+using InterviewPractice.Wpf.ViewModels;
+
+namespace InterviewPractice.Wpf;
+
+/// <summary>
+/// The assistant window: shows the shell's current screen, refuses to close during an interview,
+/// and carries the keys listed in the Guide.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private const int HotkeyMessage = 0x0312;
+    private const double SnapMargin = 12;
+    private readonly ShellViewModel _shell;
+    private readonly IUiPreferencesStore _preferences;
+
+    public MainWindow(ShellViewModel shell, IUiPreferencesStore preferences)
+    {
+        InitializeComponent();
+        _shell = shell;
+        _preferences = preferences;
+        DataContext = shell;
+        SourceInitialized += (_, _) => OnSourceInitialized();
+        Loaded += (_, _) =>
+        {
+            shell.Initialize();
+            Snap(WindowSnap.Parse(_preferences.Load().SnapPosition));
+        };
+        Closing += (_, args) => args.Cancel = !_shell.CanClose;
+        PreviewKeyDown += OnPreviewKeyDown;
+        PreviewKeyUp += (_, _) => Mouse.OverrideCursor = null;
+    }
+
+    private void OnSourceInitialized()
+    {
+        // Exclusion from capture is always on at start; Settings can change it afterwards.
+        WindowCaptureExclusion.Apply(this, true);
+        var source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
+        source.AddHook(OnWindowMessage);
+        foreach (var hotkey in new[] { WindowVisibilityHotkey.Hide, WindowVisibilityHotkey.Show })
+            RegisterHotKey(source.Handle, hotkey.Id, hotkey.Modifiers, hotkey.VirtualKey);
+    }
+
+    /// <summary>Ctrl+Q and Ctrl+W work while another program has the focus.</summary>
+    private IntPtr OnWindowMessage(IntPtr window, int message, IntPtr id, IntPtr parameter, ref bool handled)
+    {
+        if (message != HotkeyMessage) return IntPtr.Zero;
+        if (id.ToInt32() == WindowVisibilityHotkey.Hide.Id) Hide();
+        else if (id.ToInt32() == WindowVisibilityHotkey.Show.Id)
+        {
+            Show();
+            Activate();
+        }
+
+        handled = true;
+        return IntPtr.Zero;
+    }
+
+    private void OnPreviewKeyDown(object sender, KeyEventArgs args)
+    {
+        var key = args.Key == Key.System ? args.SystemKey : args.Key;
+        var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+        var shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+        var active = _shell.ActiveSession;
+        var handled = true;
+
+        if (HidesPointer(key))
+        {
+            // Held down: the pointer is hidden until a key is let go.
+            Mouse.OverrideCursor = Cursors.None;
+        }
+        else if (key == Key.Escape && _shell.IsMenuOpen)
+        {
+            _shell.IsMenuOpen = false;
+        }
+        else if (control && shift && key is Key.Left or Key.Right or Key.Up or Key.Down)
+        {
+            var direction = key switch { Key.Left => SnapDirection.Left, Key.Right => SnapDirection.Right, Key.Up => SnapDirection.Up, _ => SnapDirection.Down };
+            var preferences = _preferences.Load();
+            var anchor = WindowSnap.Move(WindowSnap.Parse(preferences.SnapPosition), direction);
+            preferences.SnapPosition = anchor.ToString();
+            _preferences.Save(preferences);
+            Snap(anchor);
+        }
+        else if (active is null || !control)
+        {
+            handled = false;
+        }
+        else if (key == Key.Enter)
+        {
+            (shift ? active.CaptureCommand : active.GenerateCommand).Execute(null);
+        }
+        else if (shift && key == Key.Space)
+        {
+            active.OpenChat();
+        }
+        else if (key is Key.Left or Key.Right)
+        {
+            active.MoveAnswer(key == Key.Left ? -1 : 1);
+        }
+        else if (key is Key.Up or Key.Down && Find<ScrollViewer>(this, "AnswerScroll") is { } answer)
+        {
+            answer.ScrollToVerticalOffset(answer.VerticalOffset + (key == Key.Up ? -60 : 60));
+        }
+        else
+        {
+            handled = false;
+        }
+
+        args.Handled = handled;
+    }
+
+    private bool HidesPointer(Key key)
+    {
+        var chord = CursorHideChord.Parse(_preferences.Load().CursorHideShortcut);
+        var modifiers = Keyboard.Modifiers;
+        return key == KeyInterop.KeyFromVirtualKey(chord.VirtualKey)
+            && chord.Control == modifiers.HasFlag(ModifierKeys.Control)
+            && chord.Shift == modifiers.HasFlag(ModifierKeys.Shift)
+            && chord.Alt == modifiers.HasFlag(ModifierKeys.Alt)
+            && chord.Windows == modifiers.HasFlag(ModifierKeys.Windows);
+    }
+
+    private void Snap(SnapAnchor anchor)
+    {
+        var area = SystemParameters.WorkArea;
+        var place = WindowSnap.Place(area.X, area.Y, area.Width, area.Height, ActualWidth, ActualHeight, anchor, SnapMargin);
+        Left = place.X;
+        Top = place.Y;
+    }
+
+    private static T? Find<T>(DependencyObject parent, string name) where T : FrameworkElement
+    {
+        for (var index = 0; index < VisualTreeHelper.GetChildrenCount(parent); index++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, index);
+            if (child is T match && match.Name == name) return match;
+            if (Find<T>(child, name) is { } found) return found;
+        }
+
+        return null;
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool RegisterHotKey(IntPtr window, int id, int modifiers, int virtualKey);
+}
