@@ -38,6 +38,11 @@ public partial class MainWindow : Window
         PreviewKeyUp += (_, _) => Mouse.OverrideCursor = null;
     }
 
+    private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs args)
+    {
+        if (args.OriginalSource is not Button) DragMove();
+    }
+
     private void OnSourceInitialized()
     {
         // Exclusion from capture is always on at start; Settings can change it afterwards.
