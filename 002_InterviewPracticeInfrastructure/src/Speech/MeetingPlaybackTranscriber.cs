@@ -143,42 +143,12 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
             return;
         }
 
-        var format = capture.WaveFormat;
-        var channels = Math.Max(1, format.Channels);
-        // Math.Max avoids dividing by zero for a format reporting fewer than 8 bits; such samples
-        // then read as 0.
-        var bytesPerSample = Math.Max(1, format.BitsPerSample / 8);
-        var bytesPerFrame = bytesPerSample * channels;
-        var frames = args.BytesRecorded / bytesPerFrame;
-        if (frames == 0)
+        // WASAPI reports its float mix format as WaveFormatExtensible; WasapiSamples reads that
+        // as float, where an Encoding check alone would have turned every chunk into silence.
+        var mono = WasapiSamples.ToMono(args.Buffer, args.BytesRecorded, capture.WaveFormat);
+        if (mono.Length == 0)
         {
             return;
-        }
-
-        var mono = new float[frames];
-        var floatPcm = format.Encoding == WaveFormatEncoding.IeeeFloat && bytesPerSample == 4;
-        for (var frame = 0; frame < frames; frame++)
-        {
-            float sum = 0;
-            for (var channel = 0; channel < channels; channel++)
-            {
-                var offset = (frame * channels + channel) * bytesPerSample;
-                if (offset + bytesPerSample > args.BytesRecorded)
-                {
-                    break;
-                }
-
-                // Only 32-bit float and 16-bit PCM are decoded; any other format becomes silence.
-                // 16-bit values map to -1..1 by dividing by 32768.
-                var sample = floatPcm
-                    ? BitConverter.ToSingle(args.Buffer, offset)
-                    : bytesPerSample == 2
-                        ? BitConverter.ToInt16(args.Buffer, offset) / 32768f
-                        : 0f;
-                sum += sample;
-            }
-
-            mono[frame] = Math.Clamp(sum / channels, -1f, 1f);
         }
 
         // Speech is decided once for the whole chunk, not per sample.
