@@ -40,7 +40,8 @@ public partial class MainWindow : Window
 
     private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs args)
     {
-        if (args.OriginalSource is not Button) DragMove();
+        // Buttons handle their own presses, so only the header's empty surface gets here.
+        DragMove();
     }
 
     private void OnSourceInitialized()
