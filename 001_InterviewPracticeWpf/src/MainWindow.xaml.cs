@@ -20,6 +20,7 @@ public partial class MainWindow : Window
     private const double SnapMargin = 12;
     private readonly ShellViewModel _shell;
     private readonly IUiPreferencesStore _preferences;
+    private PointerHider? _pointerHider;
 
     public MainWindow(ShellViewModel shell, IUiPreferencesStore preferences)
     {
@@ -27,15 +28,26 @@ public partial class MainWindow : Window
         _shell = shell;
         _preferences = preferences;
         DataContext = shell;
+        var saved = preferences.Load();
+        if (saved.WindowWidth is { } width) Width = width;
+        if (saved.WindowHeight is { } height) Height = height;
         SourceInitialized += (_, _) => OnSourceInitialized();
         Loaded += (_, _) =>
         {
             shell.Initialize();
-            Snap(WindowSnap.Parse(_preferences.Load().SnapPosition));
+            // The place the window was left in wins; without one it goes to its snap position.
+            if (saved.WindowLeft is { } left && saved.WindowTop is { } top) (Left, Top) = (left, top);
+            else Snap(WindowSnap.Parse(saved.SnapPosition));
         };
-        Closing += (_, args) => args.Cancel = !_shell.CanClose;
+        Closing += (_, args) =>
+        {
+            args.Cancel = !_shell.CanClose;
+            if (!args.Cancel) SaveBounds();
+        };
+        Closed += (_, _) => _pointerHider?.Dispose();
+        // Settings is edited in this window, so the chord is read again whenever the user leaves it.
+        Deactivated += (_, _) => _pointerHider?.Reload();
         PreviewKeyDown += OnPreviewKeyDown;
-        PreviewKeyUp += (_, _) => Mouse.OverrideCursor = null;
     }
 
     private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs args)
@@ -48,6 +60,7 @@ public partial class MainWindow : Window
     {
         // Exclusion from capture is always on at start; Settings can change it afterwards.
         WindowCaptureExclusion.Apply(this, true);
+        _pointerHider = new PointerHider(() => _preferences.Load().CursorHideShortcut);
         var source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
         source.AddHook(OnWindowMessage);
         foreach (var hotkey in new[] { WindowVisibilityHotkey.Hide, WindowVisibilityHotkey.Show })
@@ -77,12 +90,7 @@ public partial class MainWindow : Window
         var active = _shell.ActiveSession;
         var handled = true;
 
-        if (HidesPointer(key))
-        {
-            // Held down: the pointer is hidden until a key is let go.
-            Mouse.OverrideCursor = Cursors.None;
-        }
-        else if (key == Key.Escape && _shell.IsMenuOpen)
+        if (key == Key.Escape && _shell.IsMenuOpen)
         {
             _shell.IsMenuOpen = false;
         }
@@ -123,15 +131,14 @@ public partial class MainWindow : Window
         args.Handled = handled;
     }
 
-    private bool HidesPointer(Key key)
+    private void SaveBounds()
     {
-        var chord = CursorHideChord.Parse(_preferences.Load().CursorHideShortcut);
-        var modifiers = Keyboard.Modifiers;
-        return key == KeyInterop.KeyFromVirtualKey(chord.VirtualKey)
-            && chord.Control == modifiers.HasFlag(ModifierKeys.Control)
-            && chord.Shift == modifiers.HasFlag(ModifierKeys.Shift)
-            && chord.Alt == modifiers.HasFlag(ModifierKeys.Alt)
-            && chord.Windows == modifiers.HasFlag(ModifierKeys.Windows);
+        var preferences = _preferences.Load();
+        preferences.WindowLeft = Left;
+        preferences.WindowTop = Top;
+        preferences.WindowWidth = ActualWidth;
+        preferences.WindowHeight = ActualHeight;
+        _preferences.Save(preferences);
     }
 
     private void Snap(SnapAnchor anchor)
