@@ -66,6 +66,8 @@ public sealed class AiAnswerService : IAiAnswerService
         {
             // Each delta is appended and the accumulated text is parsed again, so the
             // caller always renders a complete answer body - never a raw JSON fragment.
+            // Until the answer field has arrived the parser gives back the whole reply, so that
+            // partial is not handed on.
             var buffer = new StringBuilder();
             var text = await _client.StreamTextAsync(
                 AnswerPromptBuilder.BuildSystemPrompt(request),
@@ -76,7 +78,9 @@ public sealed class AiAnswerService : IAiAnswerService
                     buffer.Append(delta);
                     // The whole buffer is re-parsed on each delta, so a reply that arrives in n
                     // deltas is parsed n times before the final parse below.
-                    var (partialQuestion, partialAnswer) = AnswerResponseParser.Parse(buffer.ToString(), request.Question);
+                    var partial = buffer.ToString();
+                    var (partialQuestion, partialAnswer) = AnswerResponseParser.Parse(partial, request.Question);
+                    if (partialAnswer == StripCodeFences(partial)) return;
                     onPartial(partialQuestion, partialAnswer);
                 },
                 cancellationToken).ConfigureAwait(false);
@@ -197,8 +201,9 @@ public sealed class AiAnswerService : IAiAnswerService
                     answer.Trim());
             return AnswerResult.Failed(UnreadableQuestionMessage, FallbackQuestion(fallbackQuestion));
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
         {
+            // A field that is not a string makes GetString throw InvalidOperationException.
             // ExtractJson returns text with no braces unchanged, so plain prose reaches this
             // branch and is used whole as the answer.
             return AnswerResult.Success(FallbackQuestion(fallbackQuestion), content.Trim());

@@ -174,8 +174,8 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
                 if (!_inSpeech)
                 {
                     // On speech onset the pre-roll is added before this chunk; the pre-roll
-                    // already contains this chunk, so those samples appear twice.
-                    _speech.AddRange(_preRoll);
+                    // already ends with this chunk, which is added below, so it is left out here.
+                    _speech.AddRange(_preRoll.Take(Math.Max(0, _preRoll.Count - mono.Length)));
                     _inSpeech = true;
                     _partialBaseline = 0;
                     emitSpeechState = true;

@@ -68,13 +68,13 @@ public static class AnswerResponseParser
         {
             using var document = JsonDocument.Parse(text[start..(end + 1)]);
             var root = document.RootElement;
-            // GetString throws InvalidOperationException, not JsonException, if the field is not a
-            // string.
             if (root.TryGetProperty("question", out var q)) question = q.GetString()?.Trim() ?? "";
             if (root.TryGetProperty("answer", out var a)) answer = a.GetString()?.Trim() ?? "";
             return true;
         }
-        catch (JsonException)
+        // GetString throws InvalidOperationException, not JsonException, if the field is not a
+        // string; either way the field reader below takes over.
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
         {
             return false;
         }

@@ -25,9 +25,9 @@ public static class ResumeTextCleaner {
                 }
                 continue;
             }
-            // Control characters such as tabs are dropped here, before the whitespace check, so
-            // indentation adds no space.
-            if (char.IsControl(character)) continue;
+            // Control characters are dropped, but a tab is whitespace and separates words like a
+            // space; as indentation it is dropped below.
+            if (char.IsControl(character) && !char.IsWhiteSpace(character)) continue;
             if (char.IsWhiteSpace(character)) {
                 // Leading whitespace on a line is dropped, and runs of spaces collapse to one.
                 if (!previousIsSpace && !lineEnded) {

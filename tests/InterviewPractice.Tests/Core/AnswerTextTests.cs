@@ -14,6 +14,7 @@ public sealed class AnswerTextTests
     [InlineData("## Answer - first\nQuestion: asked later", "asked later", "first")]
     [InlineData("Just a plain answer.", "fallback", "Just a plain answer.")]
     [InlineData("{\"question\":\"\",\"answer\":\"Only answer\"}", "fallback", "Only answer")]
+    [InlineData("{\"question\":[\"What is REST?\",\"How is it unlike SOAP?\"],\"answer\":\"REST is stateless.\"}", "fallback", "REST is stateless.")]
     public void AnswerResponseParser_reads_json_cut_json_labels_and_plain_text(string reply, string question, string answer)
     {
         Assert.Equal((question, answer), AnswerResponseParser.Parse(reply, "fallback"));
@@ -94,6 +95,7 @@ public sealed class AnswerTextTests
     public void ResumeTextCleaner_collapses_spacing_and_blank_lines()
     {
         Assert.Equal("John Doe\nEngineer · C#", ResumeTextCleaner.Clean("  John \t Doe  \r\n\r\n\r\n   Engineer · C#\n"));
+        Assert.Equal("Skills: C# SQL\nGo", ResumeTextCleaner.Clean("Skills:\tC#\tSQL\n\tGo"));
         Assert.Equal("", ResumeTextCleaner.Clean(null));
     }
 }

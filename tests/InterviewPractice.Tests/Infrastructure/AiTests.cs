@@ -47,6 +47,7 @@ public sealed class AiTests(StandInFixture server) : IClassFixture<StandInFixtur
         Assert.Equal("What is dependency injection?", result.Question);
         Assert.StartsWith("A stand-in answer to \"What is dependency injection?\"", result.Answer);
         Assert.True(partials.Count > 1);
+        Assert.DoesNotContain(partials, partial => partial.TrimStart().StartsWith('{'));
         Assert.Equal(result.Answer, partials[^1]);
     }
 
