@@ -21,6 +21,7 @@ public partial class MainWindow : Window
     private readonly ShellViewModel _shell;
     private readonly IUiPreferencesStore _preferences;
     private PointerHider? _pointerHider;
+    private (double Height, double MinHeight)? _expanded;
 
     public MainWindow(ShellViewModel shell, IUiPreferencesStore preferences)
     {
@@ -48,6 +49,33 @@ public partial class MainWindow : Window
         // Settings is edited in this window, so the chord is read again whenever the user leaves it.
         Deactivated += (_, _) => _pointerHider?.Reload();
         PreviewKeyDown += OnPreviewKeyDown;
+        shell.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName == nameof(ShellViewModel.IsCollapsed)) Collapse(shell.IsCollapsed);
+        };
+    }
+
+    /// <summary>The Closing guard above still refuses while an interview runs.</summary>
+    private void Close_Click(object sender, RoutedEventArgs args) => Close();
+
+    /// <summary>
+    /// Hidden, the window shrinks to the header and the Show button, so it no longer covers the
+    /// screen; shown again, it gets its height back.
+    /// </summary>
+    private void Collapse(bool collapsed)
+    {
+        if (collapsed == _expanded.HasValue) return;
+        if (collapsed)
+        {
+            _expanded = (ActualHeight, MinHeight);
+            MinHeight = 0;
+            SizeToContent = SizeToContent.Height;
+            return;
+        }
+
+        SizeToContent = SizeToContent.Manual;
+        (Height, MinHeight) = _expanded!.Value;
+        _expanded = null;
     }
 
     private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs args)
@@ -137,7 +165,7 @@ public partial class MainWindow : Window
         preferences.WindowLeft = Left;
         preferences.WindowTop = Top;
         preferences.WindowWidth = ActualWidth;
-        preferences.WindowHeight = ActualHeight;
+        preferences.WindowHeight = _expanded?.Height ?? ActualHeight;
         _preferences.Save(preferences);
     }
 

@@ -42,16 +42,16 @@ public sealed partial class PromptViewModel : ViewModelBase, INavigationAware
         }
     }
 
-    /// <summary>
-    /// Only these six fields drive the preview; edits to the question, feedback and study
-    /// instructions do not raise Preview changes.
-    /// </summary>
+    /// <summary>Every field that BuildPrompt reads drives the preview.</summary>
     partial void OnTargetRoleChanged(string value) => OnPropertyChanged(nameof(Preview));
     partial void OnYearsOfExperienceChanged(string value) => OnPropertyChanged(nameof(Preview));
     partial void OnTechnologiesChanged(string value) => OnPropertyChanged(nameof(Preview));
     partial void OnAnswerStyleChanged(string value) => OnPropertyChanged(nameof(Preview));
     partial void OnExtraInstructionsChanged(string value) => OnPropertyChanged(nameof(Preview));
     partial void OnSystemPromptChanged(string value) => OnPropertyChanged(nameof(Preview));
+    partial void OnQuestionInstructionsChanged(string value) => OnPropertyChanged(nameof(Preview));
+    partial void OnFeedbackInstructionsChanged(string value) => OnPropertyChanged(nameof(Preview));
+    partial void OnStudyInstructionsChanged(string value) => OnPropertyChanged(nameof(Preview));
 
     public Task OnNavigatedToAsync() => LoadAsync();
 

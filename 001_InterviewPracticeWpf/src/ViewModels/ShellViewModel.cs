@@ -126,8 +126,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
         _versionTimer.Start();
     }
 
-    /// <summary>False while an interview is running so it cannot be closed accidentally.</summary>
-    public bool CanClose => CurrentViewModel is not ActiveSessionViewModel { BlocksClose: true };
+    /// <summary>
+    /// False while an interview is running so it cannot be closed accidentally, also while an
+    /// overlay is open over it.
+    /// </summary>
+    public bool CanClose => CurrentViewModel is not ActiveSessionViewModel { BlocksClose: true }
+        && _overlayReturn is not ActiveSessionViewModel { BlocksClose: true };
 
     public void ShowSignIn()
     {
@@ -211,6 +215,13 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
         if (_auth.GetCurrentUser() is null)
         {
             ShowSignIn();
+            return;
+        }
+
+        // The practice pages replace the interview's screen, which would then be lost.
+        if (!CanClose)
+        {
+            MenuMessage = "Please end the interview session before opening the practice pages.";
             return;
         }
 
@@ -416,7 +427,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
             AppAppearance.Apply(saved);
 
             ActiveSession?.ApplyTranscriptLimit();
-            if (CurrentViewModel is DiscussionViewModel discussion)
+            if ((CurrentViewModel as MainViewModel)?.CurrentViewModel is DiscussionViewModel discussion)
             {
                 discussion.ApplyTranscriptLimit(saved.TranscriptLineCount);
             }
