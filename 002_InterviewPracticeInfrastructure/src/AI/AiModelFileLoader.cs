@@ -21,12 +21,13 @@ public static class AiModelFileLoader
         {
             // A JSON null literal gives an empty list. A read or syntax error drops the whole
             // file, not just the bad entries.
-            var entries = JsonSerializer.Deserialize<List<AiModelFileEntry>>(
+            var entries = JsonSerializer.Deserialize<List<AiModelFileEntry?>>(
                 File.ReadAllText(path), JsonDefaults.Options) ?? [];
             var options = new List<AiModelOption>();
             foreach (var entry in entries)
             {
-                if (!TryCreate(entry, out var option))
+                // A null element is an invalid entry like any other, skipped on its own.
+                if (entry is null || !TryCreate(entry, out var option))
                 {
                     logger.LogWarning(
                         "Skipped an ai-models.json entry because its model id, provider, or base URL is invalid.");

@@ -17,11 +17,11 @@ public sealed class ApiInterviewSessionRepository(MelneNixApiClient api,
         // Listing requires the query's owner to equal the signed-in user, compared
         // case-insensitively.
         RequireOwner(query.OwnerUserId);
-        // Only the first page is fetched: a null limit asks for 100, and 0 becomes 1 while 500
-        // becomes 100.
-        var pageSize = Math.Clamp(query.Limit ?? 100, 1, 100);
+        // Only the first page is fetched, at the largest size of 100: the query's limit is applied
+        // locally after its other filters, so a page cut to the limit would miss matching sessions.
+        const int pageSize = 100;
         var response = await api.GetAsync<ApiSessionListResponse>($"api/v1/wpf/interview-sessions?page=1&pageSize={pageSize}", cancellationToken);
-        // Remaining filtering and ordering from the query are applied locally to that page.
+        // Filtering, the limit and ordering from the query are applied locally to that page.
         return SessionQueryEvaluator.Apply(response.Items.Select(ToSession).ToList(), query);
     }
 

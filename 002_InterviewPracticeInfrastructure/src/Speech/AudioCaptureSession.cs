@@ -216,12 +216,13 @@ public sealed class AudioCaptureSession : IAudioCaptureSession, IDisposable
 
     public void Pause()
     {
-        // Repeated pauses are no-ops; pausing while already paused stops the engines again before
-        // the flags are reset.
+        // Pausing with nothing running or paused is a no-op; pausing while already paused stops the
+        // engines again. The flags are set before the engines stop, so their ListeningStopped
+        // events see the pause and are not reported as device loss.
         if (!IsListening && !IsPaused) return;
-        StopEngines();
         IsListening = false;
         IsPaused = true;
+        StopEngines();
         _logger.LogInformation("Audio capture paused.");
     }
 

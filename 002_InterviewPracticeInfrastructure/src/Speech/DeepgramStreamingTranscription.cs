@@ -36,6 +36,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
     private bool _acceptAudio;
     private bool _stopRequested;
     private bool _recycleConnection;
+    private bool _resultsReceived;
     private int _failed;
 
     protected DeepgramCaptureTranscriber(IProviderCredentialSource secrets, DeepgramOptions options, ILogger logger)
@@ -154,8 +155,8 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
             ["http.endpoint"] = _listenUrl, ["feature"] = "Speech", ["operation"] = "Connect"
         });
         Exception? last = null;
-        // Tries nova-3 first and falls back to nova-2. Cancellation is not caught, so it stops the
-        // attempt immediately and the second model is not tried.
+        // Tries nova-3 first and falls back to nova-2. Cancellation disposes the socket and is
+        // rethrown, so it stops the attempt immediately and the second model is not tried.
         foreach (var model in new[] { "nova-3", "nova-2" })
         {
             var socket = new ClientWebSocket();
@@ -167,7 +168,12 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
                 Logger.LogInformation("Deepgram streaming connected with {Model} for {Source}.", model, SourceName);
                 return socket;
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (OperationCanceledException)
+            {
+                socket.Dispose();
+                throw;
+            }
+            catch (Exception exception)
             {
                 last = exception;
                 socket.Dispose();
@@ -229,6 +235,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
         // other, the socket is closed, and then the loop reconnects or exits.
         while (!cancellationToken.IsCancellationRequested && !_stopRequested)
         {
+            _resultsReceived = false;
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var send = SendLoopAsync(socket, linked.Token);
             var receive = ReceiveLoopAsync(socket, linked.Token);
@@ -248,8 +255,10 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
                 _recycleConnection = false;
                 Logger.LogInformation("Deepgram asked {Source} to reconnect.", SourceName);
             }
-            // A recycle request counts toward the reconnect limit too. The fourth drop in a row
-            // ends the session with a failure.
+            // A recycle request counts toward the reconnect limit too. A connection that delivered
+            // results starts the count again, so only the fourth drop in a row ends the session
+            // with a failure.
+            if (_resultsReceived) reconnects = 0;
             reconnects++;
             if (reconnects > 3)
             {
@@ -382,7 +391,7 @@ public abstract class DeepgramCaptureTranscriber : IDisposable
             {
                 case "SpeechStarted": Raise(SpeechDetected, true); return true;
                 case "UtteranceEnd": Raise(SpeechDetected, false); return true;
-                case "Results": PublishTranscript(message); return true;
+                case "Results": _resultsReceived = true; PublishTranscript(message); return true;
                 case "Error":
                     Logger.LogWarning("Deepgram returned an error for {Source}: {Error}", SourceName, message.Error);
                     // Errors about credentials, payment or quota end the session. Any other error

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -287,10 +288,17 @@ internal sealed class MeetingLoopbackCapture : IWaveCapture
         try
         {
             using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(FrameSamples * 1000.0 / MixRate));
-            while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
+            // Timer ticks arrive late or coalesce under Windows timer resolution, so every frame the
+            // clock says is due is mixed before the next tick is awaited; one frame per tick would
+            // let the device queues fill and drop audio.
+            var clock = Stopwatch.StartNew();
+            long frames = 0;
+            while (frames < (long)(clock.Elapsed.TotalSeconds * MixRate / FrameSamples)
+                || await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
             {
-                // A fresh zeroed frame every tick, so when no tap has samples the loop publishes
-                // 20 ms of silence instead of skipping the tick.
+                frames++;
+                // A fresh zeroed frame every pass, so when no tap has samples the loop publishes
+                // 20 ms of silence instead of skipping the frame.
                 var mixed = new float[FrameSamples];
                 foreach (var tap in Snapshot())
                 {

@@ -63,6 +63,15 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
             await _processLoop.ConfigureAwait(false);
         }
 
+        // The previous session's capture and token source are released, the capture's handlers
+        // first, so a late stop event from the old device cannot reach this session.
+        if (_capture is not null)
+        {
+            _capture.DataAvailable -= OnDataAvailable;
+            _capture.RecordingStopped -= OnRecordingStopped;
+            _capture.Dispose();
+        }
+        _session?.Dispose();
         _stopRequested = false;
         await WhisperModelHost.EnsureAsync(_paths, cancellationToken).ConfigureAwait(false);
         var playbackDevice = DescribePlaybackDevice();
@@ -112,7 +121,8 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
         // final text follows.
         SpeechDetected?.Invoke(this, false);
         // Flushes before stopping the capture and completing the queue, so the last utterance can
-        // still be queued.
+        // still be queued; the session is not cancelled, so the processing loop transcribes what
+        // is queued and then ends with the completed queue.
         FlushUtterance();
         try
         {
@@ -123,7 +133,6 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
             _logger.LogDebug(exception, "Stopping meeting playback capture failed.");
         }
         _utterances?.Complete();
-        _session?.Cancel();
         _logger.LogInformation("Meeting playback capture stopped.");
     }
 
@@ -132,6 +141,7 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
         Stop();
         _capture?.Dispose();
         _capture = null;
+        _session?.Cancel();
         _session?.Dispose();
     }
 

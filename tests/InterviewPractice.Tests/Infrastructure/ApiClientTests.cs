@@ -47,7 +47,9 @@ public sealed class ApiClientTests(StandInFixture server) : IClassFixture<StandI
         await sessions.AddAnswerAsync(new GeneratedAnswer { SessionId = session.Id, Question = "Why Acme?", Answer = "Because.", Source = AnswerSource.Automatic }, CancellationToken.None);
         await sessions.UpdateStatusAsync(session.Id, InterviewSessionStatus.Ended, CancellationToken.None);
 
-        var listed = await sessions.ListAsync(new SessionQuery { OwnerUserId = user.Id.ToUpperInvariant(), ActiveOrEndedOnly = true, Limit = 10 }, CancellationToken.None);
+        // A newer draft must not push the ended session out of a history limited to one.
+        await sessions.SaveDraftAsync(new InterviewSession { TargetRole = "Tester", OwnerUserId = user.Id }, CancellationToken.None);
+        var listed = await sessions.ListAsync(new SessionQuery { OwnerUserId = user.Id.ToUpperInvariant(), ActiveOrEndedOnly = true, Limit = 1 }, CancellationToken.None);
         Assert.Equal(InterviewSessionStatus.Ended, Assert.Single(listed).Status);
         var stored = await sessions.GetAsync(session.Id, CancellationToken.None);
         Assert.Equal(("Interviewer", "Why Acme?"), (stored!.Segments.Single().Speaker, stored.Segments.Single().Text));

@@ -1,5 +1,11 @@
+using System.Net;
+using System.Net.WebSockets;
 using InterviewPractice.Core.Exceptions;
 using InterviewPractice.Infrastructure.Speech;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using NAudio.Wave;
 
@@ -71,6 +77,37 @@ public sealed class SpeechTests(StandInFixture server) : IClassFixture<StandInFi
         Assert.StartsWith("heard 1.", finals[0]);
         Assert.True(speech[0]);
         Assert.Empty(stopped);
+    }
+
+    [Fact]
+    public async Task Drops_that_each_follow_results_reconnect_without_failing()
+    {
+        // A listen socket that sends one result and then closes: no two drops come in a row.
+        var connections = 0;
+        var done = new TaskCompletionSource();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0));
+        await using var app = builder.Build();
+        app.UseWebSockets();
+        app.Map("/v1/listen", async (HttpContext context) =>
+        {
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            if (Interlocked.Increment(ref connections) == 5) done.TrySetResult();
+            await socket.SendAsync("{\"type\":\"Results\",\"is_final\":true,\"channel\":{\"alternatives\":[{\"transcript\":\"hello\"}]}}"u8.ToArray(), WebSocketMessageType.Text, true, CancellationToken.None);
+            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "recycle", CancellationToken.None);
+        });
+        await app.StartAsync();
+
+        using var transcriber = new ToneTranscriber(new TestKeys(), new DeepgramOptions { ListenUrl = "ws" + app.Urls.Single()[4..] + "/v1/listen" });
+        var stopped = new List<string>();
+        transcriber.ListeningStopped += (_, message) => { stopped.Add(message); done.TrySetResult(); };
+        await transcriber.StartAsync();
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        transcriber.Stop();
+
+        Assert.Empty(stopped);
+        Assert.True(connections >= 5);
     }
 
     [Fact]
