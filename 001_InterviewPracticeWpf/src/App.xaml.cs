@@ -176,15 +176,16 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         try
         {
             if (_host is not null)
             {
                 // Stopping is capped at 3 seconds so a hanging service cannot keep the process
-                // alive on exit.
-                await _host.StopAsync(TimeSpan.FromSeconds(3));
+                // alive on exit. It is waited for here, since WPF does not await OnExit and the
+                // process would end before the host is disposed and the log flushed.
+                _host.StopAsync(TimeSpan.FromSeconds(3)).GetAwaiter().GetResult();
                 _host.Dispose();
             }
         }

@@ -500,6 +500,13 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         catch (OperationCanceledException)
         {
         }
+        catch (Exception exception)
+        {
+            Failure = exception is InterviewPracticeException known
+                ? known.Message
+                : "We could not generate an answer. Please try again.";
+            Logger.LogWarning(exception, "Answer generation failed for session {SessionId}.", Session.Id);
+        }
         finally
         {
             IsGenerating = false;
@@ -712,6 +719,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         // Each final line restarts the wait, so a question still being spoken is answered 1200 ms
         // after the last line, not once for every line.
         _autoGenerate?.Cancel();
+        _autoGenerate?.Dispose();
         // Linked to the lifetime token, so ending or restarting the session also cancels a pending
         // auto-answer.
         _autoGenerate = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);

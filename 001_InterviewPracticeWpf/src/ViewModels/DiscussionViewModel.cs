@@ -69,10 +69,12 @@ public sealed partial class DiscussionViewModel : ViewModelBase, INavigationAwar
         _meetingAudio.ListeningStopped += OnListeningStopped;
     }
 
-    public Task OnNavigatedFromAsync()
+    public async Task OnNavigatedFromAsync()
     {
-        StopListening();
-        return Task.CompletedTask;
+        // Leaving ends the discussion as Stop listening does, so its session is saved or removed
+        // rather than left open in History; a failed save does not keep the user on this page.
+        try { await StopAndSaveAsync(); }
+        catch (Exception exception) { Logger.LogWarning(exception, "Discussion could not be saved on leaving."); }
     }
 
     [RelayCommand]

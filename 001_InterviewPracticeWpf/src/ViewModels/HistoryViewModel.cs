@@ -79,7 +79,8 @@ public sealed partial class HistoryViewModel : ViewModelBase
                 OwnerUserId = user.Id,
                 Search = Search,
                 Sort = SelectedSort.Sort,
-                ActiveOrEndedOnly = true,
+                // Drafts are listed too: they reopen their setup from here.
+                ActiveOrEndedOnly = false,
                 Limit = 10
             });
             // A search or sort change started another refresh while this one awaited; only the

@@ -142,8 +142,12 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
         SaveTranscript = Session.SaveTranscript;
         SkipResume = false;
         Step = 1;
+        // Picks from an earlier load are cleared, so the reload selects this session's saved
+        // documents and an earlier resume is not carried into it.
+        SelectedResume = null;
+        SelectedDocuments.Clear();
         await ReloadResourcesAsync();
-        // If the stored resume is no longer listed, SelectedResume becomes null and Next will
+        // If the stored resume is no longer listed, SelectedResume stays null and Next will
         // block until one is chosen.
         if (Session.ResumeId is { } resumeId)
         {
@@ -466,7 +470,15 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
         // while PDF and .docx go through the parser.
         var extension = Path.GetExtension(path);
         if (extension.Equals(".txt", StringComparison.OrdinalIgnoreCase))
-            return await File.ReadAllTextAsync(path);
+        {
+            // A locked or unreadable file is reported like any other unusable file, in
+            // ResourceMessage.
+            try { return await File.ReadAllTextAsync(path); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                throw new InterviewPracticeException("The file could not be read. Close it in other programs and try again.", exception);
+            }
+        }
         if (extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase) || extension.Equals(".docx", StringComparison.OrdinalIgnoreCase))
             return (await _parser.ParseAsync(path)).ExtractedText;
         // Thrown as InterviewPracticeException so the upload commands show it in ResourceMessage

@@ -358,7 +358,15 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
             return;
         }
 
-        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            Logger.LogWarning(ex, "Could not open the dashboard link.");
+            MenuMessage = "We could not open MelneNix in your browser. Try again in a moment.";
+        }
     }
 
     [RelayCommand]
