@@ -70,8 +70,12 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
             _capture.DataAvailable -= OnDataAvailable;
             _capture.RecordingStopped -= OnRecordingStopped;
             _capture.Dispose();
+            _capture = null;
         }
+        // Cleared with the capture, so a start that fails below leaves nothing disposed for Stop
+        // or Dispose to use again.
         _session?.Dispose();
+        _session = null;
         _stopRequested = false;
         await WhisperModelHost.EnsureAsync(_paths, cancellationToken).ConfigureAwait(false);
         var playbackDevice = DescribePlaybackDevice();
