@@ -145,7 +145,7 @@ public sealed class MelneNixApiClient
         {
             var message = await ReadMessageAsync(response, cancellationToken).ConfigureAwait(false);
             _logger.LogWarning("API call {Method} {Path} failed with {Status}.", method, path, (int)response.StatusCode);
-            if ((int)response.StatusCode == 426)
+            if (response.StatusCode == HttpStatusCode.UpgradeRequired)
             {
                 _updates.NotifyUpdateRequired();
                 throw new InterviewPracticeException(message ?? "This version of the app must be updated before you can continue.");

@@ -182,8 +182,8 @@ public sealed class AudioCaptureSession : IAudioCaptureSession, IDisposable
         {
             try
             {
-                // Meeting audio takes no device ID; it captures from a source chosen by the
-                // loopback transcriber.
+                // Meeting audio takes no device ID, only an optional progress reporter: the
+                // loopback transcriber chooses the playback devices itself.
                 await _loopback.StartAsync(null, cancellationToken).ConfigureAwait(false);
                 started = true;
             }
