@@ -139,7 +139,8 @@ public partial class App : Application
             {
                 // A telemetry failure is swallowed so that reporting can never block a successful
                 // start.
-                _host.Services.GetRequiredService<IAppTelemetry>().Track(new AppTelemetryEvent("System", "AppStart", "success", "WPF app started"));
+                _host.Services.GetRequiredService<IAppTelemetry>().Track(new AppTelemetryEvent(AppTelemetryNames.Categories.System,
+                    AppTelemetryNames.Actions.AppStart, AppTelemetryNames.Outcomes.Success, "WPF app started"));
             }
             catch { }
             var window = _host.Services.GetRequiredService<MainWindow>();
@@ -154,9 +155,9 @@ public partial class App : Application
                 // _host is null when InitializeHost itself threw, and telemetry may be
                 // unregistered. Hence the null checks and GetService.
                 _host?.Services.GetService<IAppTelemetry>()?.Track(new AppTelemetryEvent(
-                    "System",
-                    "AppStart",
-                    "failure",
+                    AppTelemetryNames.Categories.System,
+                    AppTelemetryNames.Actions.AppStart,
+                    AppTelemetryNames.Outcomes.Failure,
                     "WPF app failed to start",
                     ErrorClass: exception.GetType().Name,
                     Properties: new Dictionary<string, object?> { ["exceptionType"] = exception.GetType().Name, ["exception.message"] = exception.Message }));
@@ -208,9 +209,9 @@ public partial class App : Application
         try
         {
             _host?.Services.GetService<IAppTelemetry>()?.Track(new AppTelemetryEvent(
-                "System",
-                "UnhandledException",
-                "failure",
+                AppTelemetryNames.Categories.System,
+                AppTelemetryNames.Actions.UnhandledException,
+                AppTelemetryNames.Outcomes.Failure,
                 "Unhandled UI exception",
                 ErrorClass: args.Exception.GetType().Name,
                 Properties: new Dictionary<string, object?> { ["exceptionType"] = args.Exception.GetType().Name, ["exception.message"] = args.Exception.Message }));

@@ -416,7 +416,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
             await StoreSessionAsync();
             Session.Status = InterviewSessionStatus.Ended;
             _telemetry.Track(new AppTelemetryEvent(
-                "Session", "InterviewEnd", "success", "Interview session ended",
+                AppTelemetryNames.Categories.Session, AppTelemetryNames.Actions.InterviewEnd, AppTelemetryNames.Outcomes.Success, "Interview session ended",
                 userId, _auth.GetCurrentUser()?.Email,
                 DurationMilliseconds: (long)Math.Max(0, (DateTimeOffset.UtcNow - _started).TotalMilliseconds),
                 Properties: new Dictionary<string, object?> { ["sessionId"] = Session.Id.ToString("D"), ["sessionType"] = Session.SessionType }));
@@ -438,7 +438,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
             Guid? failedOwner = Guid.TryParse(Session.OwnerUserId, out var owner) ? owner : null;
             Logger.LogWarning(exception, "Ending session {SessionId} failed.", Session.Id);
             _telemetry.Track(new AppTelemetryEvent(
-                "Session", "InterviewEnd", "failure", "Interview session end failed", failedOwner,
+                AppTelemetryNames.Categories.Session, AppTelemetryNames.Actions.InterviewEnd, AppTelemetryNames.Outcomes.Failure, "Interview session end failed", failedOwner,
                 _auth.GetCurrentUser()?.Email, exception.GetType().Name,
                 Properties: new Dictionary<string, object?> { ["sessionId"] = Session.Id.ToString("D"), ["exceptionType"] = exception.GetType().Name }));
             _timer.Start();

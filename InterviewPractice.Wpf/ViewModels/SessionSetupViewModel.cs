@@ -295,7 +295,7 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
             // A user id that is not a Guid is sent as null rather than failing the telemetry call.
             Guid? userId = Guid.TryParse(user?.Id, out var parsedId) ? parsedId : null;
             _telemetry.Track(new AppTelemetryEvent(
-                "Session", "SessionCreate", "success", "Practice session draft created",
+                AppTelemetryNames.Categories.Session, AppTelemetryNames.Actions.SessionCreate, AppTelemetryNames.Outcomes.Success, "Practice session draft created",
                 userId, user?.Email,
                 Properties: new Dictionary<string, object?>
                 {
@@ -325,7 +325,7 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
             if (!decision.CanConnect)
             {
                 _telemetry.Track(new AppTelemetryEvent(
-                    "Session", "InterviewConnect", "denied", "Interview connect denied",
+                    AppTelemetryNames.Categories.Session, AppTelemetryNames.Actions.InterviewConnect, AppTelemetryNames.Outcomes.Denied, "Interview connect denied",
                     userId, user.Email, decision.Message,
                     Properties: new Dictionary<string, object?>
                     {
@@ -365,7 +365,7 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
                 // step.
                 Session.Status = InterviewSessionStatus.Ongoing;
                 _telemetry.Track(new AppTelemetryEvent(
-                    "Session", "InterviewConnect", "success", "Interview connected",
+                    AppTelemetryNames.Categories.Session, AppTelemetryNames.Actions.InterviewConnect, AppTelemetryNames.Outcomes.Success, "Interview connected",
                     userId, user.Email,
                     Properties: new Dictionary<string, object?>
                     {
@@ -399,7 +399,7 @@ public sealed partial class SessionSetupViewModel : ViewModelBase
                     Logger.LogWarning(statusException, "Failed session status could not be saved for {SessionId}.", Session.Id);
                 }
                 _telemetry.Track(new AppTelemetryEvent(
-                    "Session", "InterviewConnect", "failure", "Interview connect failed",
+                    AppTelemetryNames.Categories.Session, AppTelemetryNames.Actions.InterviewConnect, AppTelemetryNames.Outcomes.Failure, "Interview connect failed",
                     userId, user.Email, exception.GetType().Name,
                     Properties: new Dictionary<string, object?>
                     {
