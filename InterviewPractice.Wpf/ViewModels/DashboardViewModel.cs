@@ -43,22 +43,22 @@ public sealed partial class DashboardViewModel : ViewModelBase, INavigationAware
     public Task OnNavigatedToAsync() => RefreshAsync();
 
     [RelayCommand]
-    private Task OpenResume() => _navigator.GoToAsync("resume");
+    private Task OpenResume() => _navigator.GoToAsync(NavigationKeys.Resume);
 
     [RelayCommand]
-    private Task OpenPrompt() => _navigator.GoToAsync("prompt");
+    private Task OpenPrompt() => _navigator.GoToAsync(NavigationKeys.Prompt);
 
     [RelayCommand]
-    private Task OpenMock() => _navigator.GoToAsync("mock");
+    private Task OpenMock() => _navigator.GoToAsync(NavigationKeys.Mock);
 
     [RelayCommand]
-    private Task OpenPractice() => _navigator.GoToAsync("practice");
+    private Task OpenPractice() => _navigator.GoToAsync(NavigationKeys.Practice);
 
     [RelayCommand]
-    private Task OpenDiscussion() => _navigator.GoToAsync("discussion");
+    private Task OpenDiscussion() => _navigator.GoToAsync(NavigationKeys.Discussion);
 
     [RelayCommand]
-    private Task OpenHistory() => _navigator.GoToAsync("history");
+    private Task OpenHistory() => _navigator.GoToAsync(NavigationKeys.History);
 
     /// <summary>
     /// All three reads run inside RunBusyAsync with one cancellation token; the fields set before a

@@ -34,13 +34,13 @@ public sealed partial class MainViewModel : ObservableObject
         _logger = logger;
         NavigationItems =
         [
-            new() { Key = "dashboard", Title = "Home", Icon = "\uE80F", ViewModel = dashboard },
-            new() { Key = "resume", Title = "Resume", Icon = "\uE8A5", ViewModel = resume },
-            new() { Key = "prompt", Title = "Prompt", Icon = "\uE70F", ViewModel = prompt },
-            new() { Key = "mock", Title = "Mock interview", Icon = "\uE720", ViewModel = mockInterview },
-            new() { Key = "practice", Title = "Study a question", Icon = "\uE8BD", ViewModel = practice },
-            new() { Key = "discussion", Title = "Discussion", Icon = "\uE8F2", ViewModel = discussion },
-            new() { Key = "history", Title = "History", Icon = "\uE81C", ViewModel = history },
+            new() { Key = NavigationKeys.Dashboard, Title = "Home", Icon = "\uE80F", ViewModel = dashboard },
+            new() { Key = NavigationKeys.Resume, Title = "Resume", Icon = "\uE8A5", ViewModel = resume },
+            new() { Key = NavigationKeys.Prompt, Title = "Prompt", Icon = "\uE70F", ViewModel = prompt },
+            new() { Key = NavigationKeys.Mock, Title = "Mock interview", Icon = "\uE720", ViewModel = mockInterview },
+            new() { Key = NavigationKeys.Practice, Title = "Study a question", Icon = "\uE8BD", ViewModel = practice },
+            new() { Key = NavigationKeys.Discussion, Title = "Discussion", Icon = "\uE8F2", ViewModel = discussion },
+            new() { Key = NavigationKeys.History, Title = "History", Icon = "\uE81C", ViewModel = history },
             new() { Key = NavigationKeys.Settings, Title = "Settings", Icon = "\uE713", ViewModel = settings }
         ];
         // Hands the navigator this shell's key-based switch, so other pages can change page
@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ObservableObject
         navigator.Attach(GoToAsync);
     }
 
-    public async Task InitializeAsync() => await GoToAsync("dashboard");
+    public async Task InitializeAsync() => await GoToAsync(NavigationKeys.Dashboard);
 
     [RelayCommand]
     private Task Navigate(NavigationItem? item) =>
