@@ -172,7 +172,7 @@ public sealed partial class DiscussionViewModel : ViewModelBase, INavigationAwar
 
     public void ApplyTranscriptLimit(int lineCount)
     {
-        _transcriptLimit = Math.Clamp(lineCount, 1, 12);
+        _transcriptLimit = Math.Clamp(lineCount, UiPreferences.MinimumTranscriptLines, UiPreferences.MaximumTranscriptLines);
         ShowTranscriptLines();
     }
 
@@ -183,8 +183,8 @@ public sealed partial class DiscussionViewModel : ViewModelBase, INavigationAwar
         // until the preference is read here.
         _transcriptLimit = Math.Clamp(
             _preferences.Load().TranscriptLineCount,
-            1,
-            12);
+            UiPreferences.MinimumTranscriptLines,
+            UiPreferences.MaximumTranscriptLines);
         TranscriptLines.Clear();
         // With a limit of 6 and 10 stored lines, lines 5 to 10 are shown. If fewer lines are
         // stored than the limit, all of them are shown.
