@@ -388,8 +388,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         // Credit usage is stopped before anything else so no more paid time is counted while
         // saving, which may be slow.
         await StopCreditUsageAsync();
-        CancellationTokenSource? autoGenerate = _autoGenerate;
-        autoGenerate?.Cancel();
+        _autoGenerate?.Cancel();
         _timer.Stop();
         _audio.TranscriptAvailable -= OnTranscript;
         _audio.DeviceLost -= OnDeviceLost;
@@ -546,10 +545,10 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         {
             Failure = string.IsNullOrWhiteSpace(result.FailureMessage)
                 ? "We could not generate an answer. Please try again."
-                : result.FailureMessage!;
+                : result.FailureMessage;
             if (!string.IsNullOrWhiteSpace(result.Question))
             {
-                DetectedQuestion = result.Question!;
+                DetectedQuestion = result.Question;
             }
             // Nothing was answered, so the question stays open.
             return Task.CompletedTask;
@@ -877,14 +876,14 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
     {
         // This is time since _started. Restore may move _started back to the session's original
         // start. A start in the future is clamped to zero.
-        var remaining = DateTimeOffset.Now - _started;
-        if (remaining < TimeSpan.Zero)
+        var elapsed = DateTimeOffset.Now - _started;
+        if (elapsed < TimeSpan.Zero)
         {
-            remaining = TimeSpan.Zero;
+            elapsed = TimeSpan.Zero;
         }
         // Shown as h:mm:ss from one hour up, otherwise mm:ss. For example, 3725 s shows as
         // 1:02:05.
-        ElapsedText = remaining.TotalHours >= 1 ? remaining.ToString(@"h\:mm\:ss") : remaining.ToString(@"mm\:ss");
+        ElapsedText = elapsed.TotalHours >= 1 ? elapsed.ToString(@"h\:mm\:ss") : elapsed.ToString(@"mm\:ss");
         if (_ending || _accessEnding)
         {
             return;
@@ -916,7 +915,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
             _ = EndForAccessLimitAsync("Your free trial or plan has ended, so this interview has been stopped. Choose a plan on the website to continue.");
             return;
         }
-        if (_sessionTimeLimit is { } maximum && remaining >= maximum)
+        if (_sessionTimeLimit is { } maximum && elapsed >= maximum)
         {
             _ = EndForAccessLimitAsync("Your 10-minute free trial has ended, so this interview has been stopped. Choose a plan on the website to continue.");
         }
@@ -1142,7 +1141,7 @@ public sealed partial class ActiveSessionViewModel : ViewModelBase
         // last answer, then the last tracked question, else an empty string.
         if (_questions.HasUnansweredQuestion && !string.IsNullOrWhiteSpace(_questions.CurrentQuestion))
         {
-            return _questions.CurrentQuestion!;
+            return _questions.CurrentQuestion;
         }
         if (!string.IsNullOrWhiteSpace(_latestInterviewer) && _latestInterviewerSequence > _answeredSequence)
         {

@@ -89,7 +89,7 @@ public sealed partial class PromptViewModel : ViewModelBase, INavigationAware
         // Raised once more after every field is set, so the preview also reflects the newly loaded
         // resume text, which has no change handler of its own.
         OnPropertyChanged(nameof(Preview));
-        SetStatus(null!);
+        SetStatus(null);
     }, nameof(LoadAsync));
 
     /// <summary>

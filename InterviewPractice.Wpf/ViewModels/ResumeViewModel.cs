@@ -72,7 +72,7 @@ public sealed partial class ResumeViewModel : ViewModelBase, INavigationAware
             return;
         }
         Apply(resume.FileName, resume.ExtractedText, resume.UpdatedAt);
-        SetStatus(null!);
+        SetStatus(null);
     }, nameof(LoadAsync));
 
     private void Apply(string fileName, string text, DateTimeOffset updatedAt)
