@@ -3,6 +3,7 @@ using InterviewPractice.Core.Interfaces;
 using InterviewPractice.Infrastructure.Configuration;
 using Microsoft.Extensions.Logging;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text;
 namespace InterviewPractice.Infrastructure.Api;
 /// <summary>
@@ -25,23 +26,23 @@ public sealed class DesktopMigration(AppPaths paths, ApiTokenStore tokens, ILogg
         {
             if (!File.Exists(keyPath))
             {
-                var key = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-                var protectedKey = System.Security.Cryptography.ProtectedData.Protect(
-                    System.Text.Encoding.UTF8.GetBytes(key), null,
-                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+                var protectedKey = ProtectedData.Protect(
+                    Encoding.UTF8.GetBytes(key), null,
+                    DataProtectionScope.CurrentUser);
                 AtomicFile.WriteBytes(keyPath, protectedKey);
             }
             try
             {
-                var key = System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(
-                    File.ReadAllBytes(keyPath), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+                var key = Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                    File.ReadAllBytes(keyPath), null, DataProtectionScope.CurrentUser));
                 // The key must decode to 64 hex characters (32 random bytes); anything else is
                 // treated like a decryption failure.
                 if (key.Length != 64 || !key.All(Uri.IsHexDigit))
-                    throw new System.Security.Cryptography.CryptographicException();
+                    throw new CryptographicException();
                 _key = key;
             }
-            catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException
+            catch (Exception ex) when (ex is CryptographicException
                 || ex is IOException || ex is UnauthorizedAccessException)
             {
                 throw new InterviewPracticeException(

@@ -23,7 +23,7 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
     private const float SpeechThreshold = 0.012f;
     private readonly AppPaths _paths;
     private readonly ILogger<MeetingPlaybackTranscriber> _logger;
-    private NAudio.Wave.WasapiLoopbackCapture? _capture;
+    private WasapiLoopbackCapture? _capture;
     private LiveUtteranceQueue? _utterances;
     private CancellationTokenSource? _session;
     private Task? _processLoop;
@@ -79,7 +79,7 @@ public sealed class MeetingPlaybackTranscriber : IMeetingAudioTranscriber
         _stopRequested = false;
         await WhisperModelHost.EnsureAsync(_paths, cancellationToken).ConfigureAwait(false);
         var playbackDevice = DescribePlaybackDevice();
-        _capture = new NAudio.Wave.WasapiLoopbackCapture();
+        _capture = new WasapiLoopbackCapture();
         _sampleRate = _capture.WaveFormat.SampleRate;
         // Pre-roll keeps the last 0.30 s (14,400 samples at 48 kHz), so the start of a word that
         // came before the chunk crossing the threshold is still included.
