@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using InterviewPractice.Core.Interfaces;
 using InterviewPractice.Wpf.Services;
 
 namespace InterviewPractice.Wpf.ViewModels;
@@ -67,7 +68,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // The leaving page is told only when the target differs, so reselecting the current
             // page does not run its leave step.
-            if (_currentItem?.ViewModel is InterviewPractice.Core.Interfaces.INavigationAware leaving
+            if (_currentItem?.ViewModel is INavigationAware leaving
                 && leaving != item.ViewModel)
             {
                 await leaving.OnNavigatedFromAsync();
@@ -79,7 +80,7 @@ public sealed partial class MainViewModel : ObservableObject
             // already shown while it loads.
             _currentItem = item;
             CurrentViewModel = item.ViewModel;
-            if (item.ViewModel is InterviewPractice.Core.Interfaces.INavigationAware entering)
+            if (item.ViewModel is INavigationAware entering)
             {
                 await entering.OnNavigatedToAsync();
             }

@@ -273,7 +273,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IShellNavigator
         var prefs = _preferencesStore.Load();
         // The shortcut is re-read each time the menu opens, so the guide shows the current setting
         // and not the "Ctrl+Shift+X" default set at construction.
-        CursorHideShortcut = Core.Services.CursorHideChord.Parse(prefs.CursorHideShortcut).Text;
+        CursorHideShortcut = CursorHideChord.Parse(prefs.CursorHideShortcut).Text;
         ShortcutGuide = BuildShortcutGuide(CursorHideShortcut);
         OnPropertyChanged(nameof(ShortcutGuide));
     }
